@@ -107,7 +107,7 @@ public sealed class MainWindow : Window
             // window is signed out even if logout fails or hangs. The old token is kept only for
             // that call.
             var exiting = token; token = null;
-            LocalStore.Write("session.dpapi", null, true);
+            LocalStore.Write<string?>("session.dpapi", null, true);
             ShowAccount();
             if (exiting is not null) try { await api.Post("auth_logout", new { }, exiting); } catch { }
         }); left.Children.Add(logout);
@@ -344,6 +344,6 @@ public sealed class MainWindow : Window
         error.Text = L.Error(e); LocalStore.Log("operation_failed", e.GetType().Name);
         // An expired login ends the run and discards the stored token, which returns the window to
         // the sign-in panel.
-        if (e is ApiFailure { Code: "login_expired" }) { Stop(); token = null; LocalStore.Write("session.dpapi", null, true); ShowAccount(); }
+        if (e is ApiFailure { Code: "login_expired" }) { Stop(); token = null; LocalStore.Write<string?>("session.dpapi", null, true); ShowAccount(); }
     }
 }

@@ -29,9 +29,9 @@ public static class L
         JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(
             File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "strings.json")))!;
     public static string Current = "en";
-    public static readonly (string Code, string Name)[] Languages =
+    public static readonly (string code, string name)[] Languages =
         [("zh", "简体中文"), ("zh_tw", "繁體中文"), ("ja", "日本語"), ("en", "English"), ("ko", "한국어"), ("vi", "Tiếng Việt")];
-    public static readonly (string Code, string Name)[] Spoken =
+    public static readonly (string code, string name)[] Spoken =
         [("zh", "中文（简体）"), ("zh_tw", "中文（繁體）"), ("ja", "日本語"), ("en", "English"), ("ko", "한국어"), ("vi", "Tiếng Việt"),
          ("ne", "नेपाली"), ("si", "සිංහල"), ("id", "Bahasa Indonesia"), ("ur", "اردو"), ("hi", "हिन्दी"),
          ("th", "ภาษาไทย"), ("fr", "Français"), ("es", "Español"), ("de", "Deutsch"), ("it", "Italiano"),
