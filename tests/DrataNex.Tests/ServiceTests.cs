@@ -27,12 +27,14 @@ public sealed class ServiceStub : IDisposable
             lock (lines) if (lines.Select(x => Regex.Match(x, pattern)).LastOrDefault(x => x.Success) is { } found) return found.Groups[1].Value;
         throw new TimeoutException(pattern);
     }
-    public async Task<string> SignIn(DesktopApi api, string email)
+    /// The code that the stand-in "mailed" to the address, read from its output.
+    public async Task<string> SendCode(DesktopApi api, string email)
     {
         await api.Post("auth_send_code", new { email, lang = "en" });
-        var code = await WaitFor($@"mail to {Regex.Escape(email)}: sign-in code (\d{{6}})");
-        return (await api.Post("auth_login", new { email, code })).GetProperty("access_token").GetString()!;
+        return await WaitFor($@"mail to {Regex.Escape(email)}: sign-in code (\d{{6}})");
     }
+    public async Task<string> SignIn(DesktopApi api, string email) =>
+        (await api.Post("auth_login", new { email, code = await SendCode(api, email) })).GetProperty("access_token").GetString()!;
     public async Task Credit(string email, int points) => (await new HttpClient().PostAsJsonAsync(Root + "/stub/credit", new { email, hero_points = points })).EnsureSuccessStatusCode();
     public void Dispose() { process.Kill(); process.Dispose(); }
 }
@@ -56,8 +58,7 @@ public class ServiceTests(ServiceStub stub) : IClassFixture<ServiceStub>
     {
         Assert.Equal("email_invalid", (await Assert.ThrowsAsync<ApiFailure>(() => api.Post("auth_send_code", new { email = "nobody", lang = "en" }))).Code);
         var email = Email();
-        await api.Post("auth_send_code", new { email, lang = "en" });
-        var code = await stub.WaitFor($@"mail to {Regex.Escape(email)}: sign-in code (\d{{6}})");
+        var code = await stub.SendCode(api, email);
         var wrong = code == "000000" ? "000001" : "000000";
         Assert.Equal("code_invalid", (await Assert.ThrowsAsync<ApiFailure>(() => api.Post("auth_login", new { email, code = wrong }))).Code);
         await api.Post("auth_login", new { email, code });
