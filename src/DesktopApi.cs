@@ -36,7 +36,7 @@ public sealed class DesktopApi
             // The fallback code is the first space-separated word of the body; a JSON "error"
             // string replaces it.
             var code = text.Trim().Split(' ')[0];
-            try { var parsed = JsonDocument.Parse(text).RootElement; parsed = parsed.GetProperty("error"); code = parsed.GetString() ?? code; } catch (JsonException) { }
+            try { var parsed = JsonDocument.Parse(text).RootElement; if (parsed.ValueKind == JsonValueKind.Object && parsed.TryGetProperty("error", out parsed) && parsed.ValueKind == JsonValueKind.String) code = parsed.GetString()!; } catch (JsonException) { }
             throw new ApiFailure(code);
         }
         // An empty or whitespace body is read as an empty object.

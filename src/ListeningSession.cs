@@ -141,6 +141,8 @@ public sealed class ListeningSession : IDisposable
                         socket = next;
                         // The old transport is disposed only after the replacement is current.
                         old?.Dispose();
+                        // Dispose may have run since the check above; the replacement then goes too.
+                        if (disposed) { next.Dispose(); return; }
                         UI(() => Status?.Invoke(L.T("status_live")));
                         return;
                     }

@@ -106,7 +106,7 @@ public sealed class MainWindow : Window
             // The token is cleared and the stored session erased before the server call, so the
             // window is signed out even if logout fails or hangs. The old token is kept only for
             // that call.
-            var exiting = token; token = null;
+            var exiting = token; token = null; balance = null;
             LocalStore.Write<string?>("session.dpapi", null, true);
             ShowAccount();
             if (exiting is not null) try { await api.Post("auth_logout", new { }, exiting); } catch { }
@@ -227,9 +227,9 @@ public sealed class MainWindow : Window
             JsonElement r = await api.Post("auth_login", new { email = email.Text.Trim(), code = code.Text.Trim() });
             token = r.GetProperty("access_token").GetString();
             prefs.Email = email.Text.Trim(); SavePreferences();
-            // The token is persisted before the profile and config load, so a failure there still
-            // leaves the user signed in.
-            LocalStore.Write("session.dpapi", token, true); code.Clear();
+            // The token is persisted and the account shown before the profile and config load, so
+            // a failure there still leaves the user signed in.
+            LocalStore.Write("session.dpapi", token, true); code.Clear(); ShowAccount();
             await RefreshProfile(); await api.LoadConfig(); outbox.Resume(); UpdatePrice();
         }
         finally { login.IsEnabled = true; }
@@ -264,6 +264,8 @@ public sealed class MainWindow : Window
         if (initializing) return;
         prefs.Mine = Selected(mine); prefs.Theirs = Selected(theirs); prefs.Engine = Selected(engine); SavePreferences();
         UpdatePrice();
+        // A Start still loading the config reads the new selection itself, so it is not abandoned.
+        if (running is null && !start.IsEnabled) return;
         // Bumped even when idle, so a pending debounce from an earlier change sees a newer version
         // and does nothing.
         var version = ++runVersion;
@@ -344,6 +346,6 @@ public sealed class MainWindow : Window
         error.Text = L.Error(e); LocalStore.Log("operation_failed", e.GetType().Name);
         // An expired login ends the run and discards the stored token, which returns the window to
         // the sign-in panel.
-        if (e is ApiFailure { Code: "login_expired" }) { Stop(); token = null; LocalStore.Write<string?>("session.dpapi", null, true); ShowAccount(); }
+        if (e is ApiFailure { Code: "login_expired" }) { Stop(); token = null; balance = null; LocalStore.Write<string?>("session.dpapi", null, true); ShowAccount(); }
     }
 }

@@ -66,6 +66,25 @@ public class ServiceTests(ServiceStub stub) : IClassFixture<ServiceStub>
     }
 
     [Fact]
+    public async Task AFailureWithoutAnErrorNameKeepsItsFirstWord()
+    {
+        // A server in front of the API may answer with JSON of its own that names no error.
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); port.Start();
+        var root = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/"; port.Stop();
+        using var server = new System.Net.HttpListener { Prefixes = { root } }; server.Start();
+        Environment.SetEnvironmentVariable("DRATANEX_DESKTOP_API", root);
+        var other = new DesktopApi();
+        Environment.SetEnvironmentVariable("DRATANEX_DESKTOP_API", stub.Root + "/desktop-api");
+        foreach (var body in new[] { """{"detail":"busy"}""", """["busy"]""", """{"error":{"code":1}}""" })
+        {
+            var failing = Assert.ThrowsAsync<ApiFailure>(() => other.Post("config", new { }));
+            var context = await server.GetContextAsync();
+            context.Response.StatusCode = 503; context.Response.Close(System.Text.Encoding.UTF8.GetBytes(body), false);
+            Assert.Equal(body, (await failing).Code);
+        }
+    }
+
+    [Fact]
     public async Task ConfigTurnsReceiptsOnAndListsTheLanes()
     {
         Assert.False(api.SupportsReceipts);
