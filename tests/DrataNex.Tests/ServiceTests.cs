@@ -72,9 +72,10 @@ public class ServiceTests(ServiceStub stub) : IClassFixture<ServiceStub>
         var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); port.Start();
         var root = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/"; port.Stop();
         using var server = new System.Net.HttpListener { Prefixes = { root } }; server.Start();
+        var stubApi = Environment.GetEnvironmentVariable("DRATANEX_DESKTOP_API");
         Environment.SetEnvironmentVariable("DRATANEX_DESKTOP_API", root);
         var other = new DesktopApi();
-        Environment.SetEnvironmentVariable("DRATANEX_DESKTOP_API", stub.Root + "/desktop-api");
+        Environment.SetEnvironmentVariable("DRATANEX_DESKTOP_API", stubApi);
         foreach (var body in new[] { """{"detail":"busy"}""", """["busy"]""", """{"error":{"code":1}}""" })
         {
             var failing = Assert.ThrowsAsync<ApiFailure>(() => other.Post("config", new { }));
