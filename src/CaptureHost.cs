@@ -39,8 +39,8 @@ public sealed class CaptureHost : IDisposable
     {
         try
         {
-            // Each block is 800 frames of three 16-bit channels (6 bytes each); the output is 800
-            // stereo frames of 4 bytes, 3200 bytes.
+            // Each block is 2400 16-bit samples of the helper's 24 kHz mono sound; every three
+            // samples become two, so the output is 1600 samples at 16 kHz, 3200 bytes.
             var input = new byte[4800];
             while (!ct.IsCancellationRequested)
             {
@@ -49,11 +49,12 @@ public sealed class CaptureHost : IDisposable
                 var output = new byte[3200]; int r = 0, w = 0;
                 while (r < input.Length)
                 {
-                    // Three channels fold to two: left = (2L+R)/3, right = (R+2C)/3. All at 32767
-                    // gives 32767, so results stay in short range; L=300, R=C=0 gives 200 and 0.
-                    var left = BitConverter.ToInt16(input, r); var right = BitConverter.ToInt16(input, r + 2); var center = BitConverter.ToInt16(input, r + 4);
-                    BitConverter.TryWriteBytes(output.AsSpan(w, 2), (short)((2 * left + right) / 3));
-                    BitConverter.TryWriteBytes(output.AsSpan(w + 2, 2), (short)((right + 2 * center) / 3));
+                    // Three samples fold to two by linear interpolation, each weighting its nearer
+                    // sample twice. All at 32767 gives 32767, so results stay in short range; 300, 0
+                    // and 0 give 200 and 0.
+                    var first = BitConverter.ToInt16(input, r); var second = BitConverter.ToInt16(input, r + 2); var third = BitConverter.ToInt16(input, r + 4);
+                    BitConverter.TryWriteBytes(output.AsSpan(w, 2), (short)((2 * first + second) / 3));
+                    BitConverter.TryWriteBytes(output.AsSpan(w + 2, 2), (short)((second + 2 * third) / 3));
                     r += 6; w += 4;
                 }
                 Audio?.Invoke(output);
