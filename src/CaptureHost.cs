@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 
 namespace DrataNex;
@@ -79,7 +80,7 @@ public sealed class CaptureHost : IDisposable
     }
 }
 
-/// Cola WaveOut de 24 kHz, mono, 16 bits.
+/// WaveOut queue for 24 kHz, mono, 16-bit sound.
 public sealed class Speaker : IDisposable
 {
     /// <summary>
@@ -90,14 +91,14 @@ public sealed class Speaker : IDisposable
     /// Field order mirrors WAVEHDR.
     /// </summary>
     private struct Header { public IntPtr data; public uint length, recorded; public UIntPtr user; public uint flags, loops; public IntPtr next; public UIntPtr reserved; }
-    private static readonly uint Size = (uint)System.Runtime.InteropServices.Marshal.SizeOf<Header>();
+    private static readonly uint HeaderSize = (uint)Marshal.SizeOf<Header>();
     private IntPtr device; private readonly System.Threading.Timer cleanup;
-    [System.Runtime.InteropServices.DllImport("winmm.dll")] private static extern uint waveOutOpen(out IntPtr device, uint id, ref Format f, IntPtr cb, IntPtr instance, uint flags);
-    [System.Runtime.InteropServices.DllImport("winmm.dll")] private static extern uint waveOutPrepareHeader(IntPtr d, IntPtr h, uint n);
-    [System.Runtime.InteropServices.DllImport("winmm.dll")] private static extern uint waveOutUnprepareHeader(IntPtr d, IntPtr h, uint n);
-    [System.Runtime.InteropServices.DllImport("winmm.dll")] private static extern uint waveOutWrite(IntPtr d, IntPtr h, uint n);
-    [System.Runtime.InteropServices.DllImport("winmm.dll")] private static extern uint waveOutReset(IntPtr d);
-    [System.Runtime.InteropServices.DllImport("winmm.dll")] private static extern uint waveOutClose(IntPtr d);
+    [DllImport("winmm.dll")] private static extern uint waveOutOpen(out IntPtr device, uint id, ref Format f, IntPtr cb, IntPtr instance, uint flags);
+    [DllImport("winmm.dll")] private static extern uint waveOutPrepareHeader(IntPtr d, IntPtr h, uint n);
+    [DllImport("winmm.dll")] private static extern uint waveOutUnprepareHeader(IntPtr d, IntPtr h, uint n);
+    [DllImport("winmm.dll")] private static extern uint waveOutWrite(IntPtr d, IntPtr h, uint n);
+    [DllImport("winmm.dll")] private static extern uint waveOutReset(IntPtr d);
+    [DllImport("winmm.dll")] private static extern uint waveOutClose(IntPtr d);
     private readonly List<(IntPtr h, IntPtr data)> buffers = [];
     private readonly object gate = new();
     public float Volume { get; set; } = 1.0f;
@@ -127,14 +128,14 @@ public sealed class Speaker : IDisposable
             }
             // Unmanaged memory because the device reads it after waveOutWrite returns; it is freed
             // only once marked done.
-            var data = System.Runtime.InteropServices.Marshal.AllocHGlobal(copy.Length);
-            var header = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)Size);
-            System.Runtime.InteropServices.Marshal.Copy(copy, 0, data, copy.Length);
+            var data = Marshal.AllocHGlobal(copy.Length);
+            var header = Marshal.AllocHGlobal((int)HeaderSize);
+            Marshal.Copy(copy, 0, data, copy.Length);
             var native = new Header { data = data, length = (uint)copy.Length };
-            System.Runtime.InteropServices.Marshal.StructureToPtr(native, header, false);
-            var res = waveOutPrepareHeader(device, header, Size);
-            if (res == 0) res = waveOutWrite(device, header, Size);
-            if (res != 0) { waveOutUnprepareHeader(device, header, Size); System.Runtime.InteropServices.Marshal.FreeHGlobal(data); System.Runtime.InteropServices.Marshal.FreeHGlobal(header); throw new IOException(L.T("speaker_failed")); }
+            Marshal.StructureToPtr(native, header, false);
+            var res = waveOutPrepareHeader(device, header, HeaderSize);
+            if (res == 0) res = waveOutWrite(device, header, HeaderSize);
+            if (res != 0) { waveOutUnprepareHeader(device, header, HeaderSize); Marshal.FreeHGlobal(data); Marshal.FreeHGlobal(header); throw new IOException(L.T("speaker_failed")); }
             buffers.Add((header, data));
         }
     }
@@ -142,9 +143,9 @@ public sealed class Speaker : IDisposable
     {
         lock (gate) for (var i = buffers.Count - 1; i >= 0; i--)
         {
-            var native = System.Runtime.InteropServices.Marshal.PtrToStructure<Header>(buffers[i].h);
+            var native = Marshal.PtrToStructure<Header>(buffers[i].h);
             // Flag bit 1 is WHDR_DONE; buffers still playing stay listed.
-            if ((native.flags & 1) != 0) { waveOutUnprepareHeader(device, buffers[i].h, Size); System.Runtime.InteropServices.Marshal.FreeHGlobal(buffers[i].data); System.Runtime.InteropServices.Marshal.FreeHGlobal(buffers[i].h); buffers.RemoveAt(i); }
+            if ((native.flags & 1) != 0) { waveOutUnprepareHeader(device, buffers[i].h, HeaderSize); Marshal.FreeHGlobal(buffers[i].data); Marshal.FreeHGlobal(buffers[i].h); buffers.RemoveAt(i); }
         }
     }
     /// <summary>
