@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
+using System.Threading.Channels;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace DrataNex;
 
@@ -42,8 +40,8 @@ public sealed class UsageOutbox
             // The usage is split into chunks of at most 120 s, e.g. 300 s becomes 120, 120 and 60.
             // All chunks share the same callback. Zero or negative seconds adds nothing but still
             // saves and resumes.
-            int b = Math.Min(120, seconds); seconds -= b;
-            var report = new UsageReport(Guid.NewGuid().ToString(), token, session, b, [lane], api.SupportsReceipts);
+            int chunk = Math.Min(120, seconds); seconds -= chunk;
+            var report = new UsageReport(Guid.NewGuid().ToString(), token, session, chunk, [lane], api.SupportsReceipts);
             pending.Add(report); callbacks[report.Id] = callback;
         }
         Save(); Resume();
@@ -92,7 +90,7 @@ public sealed class MeetingRecord : IDisposable
     readonly string header;
     readonly string name;
     public static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "DrataNex");
-    public MeetingRecord(string mine, string theirs, string line) { header = $"DrataNex — {mine} ⇄ {theirs} · {line}\n{DateTime.Now:f}\n"; name = $"{DateTime.Now:yyyy-MM-dd HH-mm-ss-fff} {mine}-{theirs}.txt"; }
+    public MeetingRecord(string mine, string theirs, string lane) { header = $"DrataNex — {mine} ⇄ {theirs} · {lane}\n{DateTime.Now:f}\n"; name = $"{DateTime.Now:yyyy-MM-dd HH-mm-ss-fff} {mine}-{theirs}.txt"; }
     public void Append(string source, string target)
     {
         // Lines where both texts are blank are skipped. The file is created lazily, so a meeting
@@ -111,7 +109,7 @@ public sealed class TranslationSocket : IDisposable
     readonly ClientWebSocket ws = new();
     readonly CancellationTokenSource life = new();
     readonly TaskCompletionSource ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    readonly System.Threading.Channels.Channel<byte[]> audio;
+    readonly Channel<byte[]> audio;
     bool closed;
     readonly QwenTranscriptState qwenText = new();
     readonly GeminiTranscriptState geminiText = new();
@@ -126,7 +124,7 @@ public sealed class TranslationSocket : IDisposable
     /// When the channel is full, the oldest chunk is dropped, which limits how far audio can lag
     /// behind. Only SendAudio reads from it.
     /// </summary>
-    public TranslationSocket(Mint mint) { Mint = mint; audio = System.Threading.Channels.Channel.CreateBounded<byte[]>(new System.Threading.Channels.BoundedChannelOptions(100) { FullMode = System.Threading.Channels.BoundedChannelFullMode.DropOldest, SingleReader = true }); }
+    public TranslationSocket(Mint mint) { Mint = mint; audio = Channel.CreateBounded<byte[]>(new BoundedChannelOptions(100) { FullMode = BoundedChannelFullMode.DropOldest, SingleReader = true }); }
     public async Task Connect(CancellationToken ct)
     {
         using var opened = CancellationTokenSource.CreateLinkedTokenSource(ct, life.Token);
