@@ -49,7 +49,7 @@ public sealed class MainWindow : Window
         // A saved language wins. Otherwise the first language whose code prefixes the UI culture
         // name is used, so "pt-br" picks "pt". Chinese cultures containing "tw" or "hk" get zh_tw
         // and other Chinese cultures get zh. With no match, English is used.
-        L.Current = !string.IsNullOrEmpty(prefs.Language) ? prefs.Language!
+        L.Current = !string.IsNullOrEmpty(prefs.Language) ? prefs.Language
             : !system.StartsWith("zh") ? L.Languages.FirstOrDefault(x => system.StartsWith(x.code)).code ?? "en"
             : system.Contains("tw") || system.Contains("hk") ? "zh_tw" : "zh";
         Title = "DrataNex — Windows"; Width = 1080; Height = 780; MinWidth = 900; MinHeight = 620;
@@ -254,8 +254,8 @@ public sealed class MainWindow : Window
         var unit = api.Config.GetProperty("unit_seconds").GetInt32();
         // tenths_per_unit is in tenths of a point. For example, 15 with unit_seconds 30 shows 1.5
         // per unit and 1.5 * 60 / 30 = 3 per minute.
-        var tenths = lane.GetProperty("tenths_per_unit").GetDouble() / 10.0;
-        price.Text = L.T("price_per_unit", tenths.ToString("0.#"), unit) + " · " + L.T("cost_est", (tenths * 60.0 / unit).ToString("0.#"));
+        var perUnit = lane.GetProperty("tenths_per_unit").GetDouble() / 10.0;
+        price.Text = L.T("price_per_unit", perUnit.ToString("0.#"), unit) + " · " + L.T("cost_est", (perUnit * 60.0 / unit).ToString("0.#"));
     }
     private async void SettingsChanged()
     {

@@ -48,7 +48,7 @@ public static class L
     }
 
     public static string Error(Exception error) =>
-        error is ApiFailure failure ? T("err_" + failure.Code) is var key && key != "err_" + failure.Code ? key : T("err_server", failure.Code)
+        error is ApiFailure failure ? T("err_" + failure.Code) is var text && text != "err_" + failure.Code ? text : T("err_server", failure.Code)
         : error is HttpRequestException or TaskCanceledException ? T("err_network", error.Message)
         : error.Message;
 }
